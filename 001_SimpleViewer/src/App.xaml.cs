@@ -1,0 +1,6 @@
+namespace SimpleViewer
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
