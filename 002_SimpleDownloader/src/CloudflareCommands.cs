@@ -67,9 +67,9 @@ internal sealed class CloudflareCommands : ICloudflareCommands
                     $"https://nodejs.org/dist/v{NodeVersion}/{archive}",
                     HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 response.EnsureSuccessStatusCode();
-                await using (var output = File.Create(temporary))
+                using (var output = File.Create(temporary))
                     await response.Content.CopyToAsync(output, cancellationToken);
-                await using (var verify = File.OpenRead(temporary))
+                using (var verify = File.OpenRead(temporary))
                 {
                     var digest = Convert.ToHexString(
                         await SHA256.HashDataAsync(verify, cancellationToken));

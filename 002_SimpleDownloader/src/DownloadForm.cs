@@ -1,5 +1,3 @@
-using BencodeNET.Torrents;
-
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
@@ -388,7 +386,8 @@ internal sealed class DownloadForm : Form {
         // Below a width of 500 the layout is left unchanged. Layout passes during window creation
         // can report widths that are too small.
         if (width < 500) return;
-        float scale = DeviceDpi / 96f;
+        // Mono has no DeviceDpi; with AutoScaleMode.Dpi the current scale dimensions hold the DPI.
+        float scale = CurrentAutoScaleDimensions.Width / 96f;
         // The widths are in 96-DPI units and scaled to the current DPI. For example, at 144 DPI
         // the scale is 1.5, so the status column becomes 144 px and the name column gets whatever
         // remains, with a minimum of 225 px.

@@ -59,14 +59,13 @@ static class ThunderDownload {
         var startInfo = new ProcessStartInfo(exePath!) {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            StandardInputEncoding = new UTF8Encoding(false),
+            // The request needs no stdin encoding: the serializer escapes every non-ASCII character.
             StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
         };
-        // When the app runs under the dotnet host, the process path is the host, so the app
+        // When the app runs under the dotnet or Mono host, the process path is the host, so the app
         // assembly must be passed as the first argument.
-        if (string.Equals(Path.GetFileNameWithoutExtension(exePath), "dotnet",
-            StringComparison.OrdinalIgnoreCase))
-            startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SimpleDownloader.dll"));
+        if (Path.GetFileNameWithoutExtension(exePath)?.ToLowerInvariant() is "dotnet" or "mono" or "mono-sgen")
+            startInfo.ArgumentList.Add(typeof(ThunderDownload).Assembly.Location);
         startInfo.ArgumentList.Add("--thunder-worker");
         using var child = Process.Start(startInfo) ??
             throw new InvalidOperationException("无法启动迅雷 BT 引擎进程。");
@@ -145,7 +144,10 @@ static class ThunderDownload {
         try {
             var request = JsonSerializer.Deserialize<ThunderRequest>(Console.ReadLine() ?? "") ??
                 throw new ArgumentException("缺少下载参数。");
-            using var cancellation = EventWaitHandle.OpenExisting(request.CancelEvent);
+            // Mono shares a named event only inside one process, so there the helper waits on its own
+            // event and a pause ends it through the app's kill after 10 seconds.
+            using var cancellation = Type.GetType("Mono.Runtime") is null
+                ? EventWaitHandle.OpenExisting(request.CancelEvent) : new EventWaitHandle(false, EventResetMode.ManualReset);
             // A failed cancel must unwind cleanup and the engine release, never strand the task active.
             void CheckCancellation() {
                 // This only polls. Wait below also serves as the 500 ms pause between engine

@@ -93,6 +93,11 @@ internal sealed class ThunderNativeSdk : IDisposable {
 
     internal readonly record struct Traffic(ulong P2P, ulong Other);
 
+    /// <summary>The values of TaskInfo.State: Stopped is a finished task, Idle one stopped unfinished.</summary>
+    internal static class State {
+        public const uint Idle = 0, Running = 1, Stopped = 2, Error = 3;
+    }
+
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     struct InitOptions {
         public uint Size;
