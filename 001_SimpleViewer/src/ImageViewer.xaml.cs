@@ -77,7 +77,7 @@ namespace SimpleViewer
             try
             {
                 // Icon File
-                Uri iconURI = new Uri("pack://application:,,,/icons/SimpleViewer.ico", UriKind.RelativeOrAbsolute);
+                Uri iconURI = new Uri("pack://application:,,,/SimpleViewer;component/icons/SimpleViewer.ico", UriKind.RelativeOrAbsolute);
                 Console.WriteLine(iconURI.ToString());
                 InitializeComponent();
             } catch (Exception e)
@@ -666,7 +666,7 @@ namespace SimpleViewer
                     Console.WriteLine("Blargh!" + e.Message);
                     // On failure the application icon stands in, so the bindings still get a
                     // bitmap.
-                    return new BitmapImage(new Uri("pack://application:,,,/icons/SimpleViewer.ico", UriKind.RelativeOrAbsolute));
+                    return new BitmapImage(new Uri("pack://application:,,,/SimpleViewer;component/icons/SimpleViewer.ico", UriKind.RelativeOrAbsolute));
                 }
 
             }
