@@ -452,6 +452,8 @@ internal sealed class DownloadForm : Form {
         // recorded. This save is skipped when saving is blocked.
         SaveHistory();
         shutdownComplete = true;
+        // Mono ignores a close request to a disabled form.
+        Enabled = true;
         Close();
     }
 

@@ -1,9 +1,9 @@
 namespace SimpleDownloader;
 
-public class StartTests
+public class DownloadFormTests
 {
     [Fact]
-    public void DownloadFormRestoresItsHistoryAndKeepsAnUnreadableFileAside()
+    public void StartRestoresTheHistoryAndKeepsAnUnreadableFileAside() => Ui.Run(() =>
     {
         string folder = Ui.TempFolder(), history = Path.Combine(folder, "downloads.json");
         DownloadQueue saved = new(Ui.NeverEnding);
@@ -26,5 +26,23 @@ public class StartTests
             Assert.Contains(Ui.Labels(form), text => text.StartsWith("无法读取旧下载列表，已保留备份"));
             Assert.Equal("{ not json", File.ReadAllText(Directory.GetFiles(folder, "downloads.json.unreadable-*").Single()));
         }
-    }
+    });
+
+    [Fact]
+    public void ClosingWaitsForTheQueueToStopThenSavesTheHistory() => Ui.Run(() =>
+    {
+        string folder = Ui.TempFolder(), history = Path.Combine(folder, "downloads.json");
+        DownloadQueue saved = new(Ui.NeverEnding);
+        saved.Restore([Ui.Item("http://example.test/a.zip", folder)]);
+        saved.Items[0].Status = DownloadStatus.Failed;
+        DownloadQueueStore.Save(history, saved);
+
+        DownloadForm form = Ui.Open(new DownloadForm(history));
+        Ui.Button(form, "重试下载").PerformClick();
+        form.Close();
+        Ui.Pump(() => form.IsDisposed);
+
+        // Saved after the shutdown: the retried task is paused, neither failed nor still pausing.
+        Assert.Equal(DownloadStatus.Paused, DownloadQueueStore.Load(history).Items.Single().Status);
+    });
 }
