@@ -27,6 +27,7 @@ internal static class Compatibility
                     ForeColor = SystemColors.GrayText, BackColor = Color.Transparent };
                 hint.Click += (_, _) => box.Focus();
                 box.TextChanged += (_, _) => hint.Visible = box.TextLength == 0;
+                box.EnabledChanged += (_, _) => hint.BackColor = box.Enabled ? Color.Transparent : SystemColors.Control;
                 box.Controls.Add(hint);
             }
         }
