@@ -215,8 +215,8 @@ namespace SimpleViewer
                     // Last Image
                     LastImage();
                     break;
-                case "Prev":
-                case "Previous":
+                case "PageUp":
+                case "Prior":
                 case "Home":
                     FirstImage();
                     break;

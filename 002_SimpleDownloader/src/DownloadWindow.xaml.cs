@@ -337,6 +337,7 @@ namespace SimpleDownloader {
                     Download_GetFile(f.URL, Downloading.Current.SaveAsFullPath);
                     return;
                 } 
+                Downloading.GoLast();
             }
             AllDownloadsCompleted(sender, e);
         }
@@ -391,7 +392,7 @@ namespace SimpleDownloader {
             try {
                 url = uri.ToString();
                 HtmlAgilityPack.HtmlDocument doc = web.Load(url);
-                string rootPath = url.Substring(0, url.IndexOf('/',7));
+                string rootPath = url.Substring(0, url.IndexOf('/', url.IndexOf("://") + 3));
                 string actualPath = url.Substring(0, url.LastIndexOf('/'));
                 string proto = "http:";
                 if (url.StartsWith("https://")) {
@@ -406,7 +407,7 @@ namespace SimpleDownloader {
                     if (imageSrc.StartsWith("//")) { // protocol unknown
                         imageSrc = proto + imageSrc;
                     } else if (imageSrc.StartsWith("./")) { // relative path
-                        imageSrc = imageSrc.Substring(2);
+                        imageSrc = actualPath + '/' + imageSrc.Substring(2);
                     } else if (imageSrc.StartsWith("/")) { // root is relative
                         imageSrc = rootPath + imageSrc;
                     } else if (imageSrc.IndexOf("http://") != 0 && imageSrc.IndexOf("https://") != 0) {
