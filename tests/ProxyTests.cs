@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace SimpleDownloader;
 
 public class ProxyTests
@@ -48,10 +50,16 @@ public class ProxyTests
     [Fact]
     public async Task VerifyAcceptsOnlyTheWorkersAnswerToTheRightToken()
     {
-        LocalServer worker = new(request => request.Headers["Authorization"] == "Bearer right-token"
-            ? (200, CloudflareProxySetup.Greeting) : (401, "Unauthorized"));
+        // Either a refusal that carries the greeting or another site's plain answer is no proof.
+        LocalServer worker = new(request => request.Headers["Authorization"] switch
+        {
+            "Bearer right-token" => (200, CloudflareProxySetup.Greeting),
+            "Bearer refused-token" => (401, CloudflareProxySetup.Greeting),
+            _ => (200, "Welcome")
+        });
         Assert.True(await CloudflareProxySetup.VerifyAsync(new(worker.Url, "right-token"), CancellationToken.None));
-        Assert.False(await CloudflareProxySetup.VerifyAsync(new(worker.Url, "wrong-token"), CancellationToken.None));
+        Assert.False(await CloudflareProxySetup.VerifyAsync(new(worker.Url, "refused-token"), CancellationToken.None));
+        Assert.False(await CloudflareProxySetup.VerifyAsync(new(worker.Url, "other-token"), CancellationToken.None));
         worker.Dispose();
         Assert.False(await CloudflareProxySetup.VerifyAsync(new(worker.Url, "right-token"), CancellationToken.None));
     }
@@ -61,7 +69,9 @@ public class ProxyTests
     {
         string folder = Ui.TempFolder(), settings = Path.Combine(folder, "proxy.json");
         ProxySettingsStore.Save(settings, "https://proxy.example.workers.dev", "Secret-Token-7");
-        Assert.DoesNotContain("Secret-Token-7", File.ReadAllText(settings));
+        string saved = File.ReadAllText(settings);
+        Assert.DoesNotContain("Secret-Token-7", saved);
+        Assert.DoesNotContain(Convert.ToBase64String(Encoding.UTF8.GetBytes("Secret-Token-7")), saved);
 
         using NewDownloadForm form = Ui.Open(new NewDownloadForm(folder, _ => { }, settings));
         Assert.True(Ui.Find<CheckBox>(form).Checked);

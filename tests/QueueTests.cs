@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace SimpleDownloader;
@@ -85,7 +86,9 @@ public class QueueTests
         queue.MaxParallel = 4;
         DownloadQueueStore.Save(path, queue);
 
-        Assert.DoesNotContain("Proxy-Secret-42", File.ReadAllText(path));
+        string saved = File.ReadAllText(path);
+        Assert.DoesNotContain("Proxy-Secret-42", saved);
+        Assert.DoesNotContain(Convert.ToBase64String(Encoding.UTF8.GetBytes("Proxy-Secret-42")), saved);
         DownloadQueueStore.Snapshot loaded = DownloadQueueStore.Load(path);
         Assert.Equal(4, loaded.MaxParallel);
         Assert.Equal(queue.Items.Select(i => (i.Id, i.Name, i.Status, i.Request)), loaded.Items.Select(i => (i.Id, i.Name, i.Status, i.Request)));
