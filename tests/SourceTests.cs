@@ -55,7 +55,7 @@ public class SourceTests
         string multiple = "d5:filesld6:lengthi3e4:pathl3:sub5:x.bineed6:lengthi4e4:pathl5:y.txteee4:name3:dir" + Pieces;
         TorrentManifest many = TorrentManifest.Read(Torrent(folder, multiple), folder, Sha1(multiple).ToUpperInvariant());
         Assert.Equal((Sha1(multiple), "dir", 7UL), (many.InfoHash, many.Name, many.TotalSize));
-        Assert.Equal([Path.Combine(folder, "sub", "x.bin"), Path.Combine(folder, "y.txt")], many.Files);
+        Assert.Equal([Path.Combine(folder, "dir", "sub", "x.bin"), Path.Combine(folder, "dir", "y.txt")], many.Files);
     }
 
     [Fact]

@@ -73,7 +73,7 @@ namespace SimpleDownloader {
             public string File {
                 // return "file.ext" from "http://www.domain.com/file.ext?param=value
                 get {
-                    int left = url.LastIndexOf('/') + 1;
+                    int left = url.Split('?')[0].LastIndexOf('/') + 1;
                     int safe = url.LastIndexOf('?');
                     if (safe > 0) {
                         return url.Substring(left, safe - left);
@@ -202,7 +202,7 @@ namespace SimpleDownloader {
                 return ((bool)value) ? Visibility.Visible : Visibility.Hidden;
             }
             public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
-                return ((Visibility)value) == Visibility.Visible ? Visibility.Hidden : Visibility.Visible;
+                return ((Visibility)value) == Visibility.Visible;
             }
         }
 
@@ -331,13 +331,12 @@ namespace SimpleDownloader {
         private static void Download_FileCompleted(object sender, AsyncCompletedEventArgs e) {
             FileProgress.Visibility = Visibility.Hidden;
             Console.WriteLine(e.ToString());
-            if (!e.Cancelled) {
+            if (!e.Cancelled && e.Error == null) {
                 if (Downloading.GoNext()) {
                     ScanResult f = Downloading.Current;
                     Download_GetFile(f.URL, Downloading.Current.SaveAsFullPath);
                     return;
                 } 
-                Downloading.GoLast();
             }
             AllDownloadsCompleted(sender, e);
         }
@@ -400,7 +399,7 @@ namespace SimpleDownloader {
                 }
                 List<ScanResult> links = new List<ScanResult>();
 
-                foreach (HtmlAgilityPack.HtmlNode img in doc.DocumentNode.SelectNodes("//img[@src] | //embed[@src] | //a[@href] | //link[@href]")) {
+                foreach (HtmlAgilityPack.HtmlNode img in doc.DocumentNode.SelectNodes("//img[@src] | //embed[@src] | //a[@href] | //link[@href]") ?? Enumerable.Empty<HtmlAgilityPack.HtmlNode>()) {
 
                     var src = img.Attributes.Contains("src") ? img.Attributes["src"] : img.Attributes["href"];
                     string imageSrc = src.Value;

@@ -274,7 +274,7 @@ static class ThunderDownload {
                 ulong previous = 0;
                 double lastSeconds = 0;
                 var madeProgress = false;
-                ulong lastP2P = 0;
+                ulong? lastP2P = null;
                 while (true) {
                     CheckCancellation();
                     var info = sdk.GetInfo(task);

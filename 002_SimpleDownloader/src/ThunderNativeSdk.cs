@@ -24,7 +24,7 @@ internal sealed class ThunderNativeSdk : IDisposable {
     delegate int CreateBt(
         string torrent,
         string directory,
-        [MarshalAs(UnmanagedType.LPStr)] string selection,
+        [MarshalAs(UnmanagedType.LPStr)] string? selection,
         out uint task);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
@@ -218,9 +218,8 @@ internal sealed class ThunderNativeSdk : IDisposable {
     }
 
     public uint CreateBtTask(string torrent, string directory) {
-        // The empty string is a blank-selection request, not the
-        // NULL "download all files" selection.
-        Check(createBt(torrent, directory, "", out var task), "创建 BT 任务");
+        // NULL is the "download all files" selection; an empty string would select none.
+        Check(createBt(torrent, directory, null, out var task), "创建 BT 任务");
         return task;
     }
 

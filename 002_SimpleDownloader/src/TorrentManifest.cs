@@ -97,12 +97,12 @@ internal sealed record TorrentManifest(
                     throw new InvalidDataException("种子文件路径无效。");
                 var parts = pathParts.Select(StringValue).ToArray();
                 foreach (var segment in parts) ValidateSegment(segment);
-                writableTargets.Add(ValidateTarget(destination, parts));
+                writableTargets.Add(ValidateTarget(destination, [name, .. parts]));
                 if (entry.TryGetValue(new BString("path.utf-8"), out var fileAlternate) &&
                     fileAlternate is BList alternateParts) {
                     foreach (var part in alternateParts) ValidateSegment(StringValue(part));
                     writableTargets.Add(ValidateTarget(destination,
-                        alternateParts.Select(StringValue)));
+                        [name, .. alternateParts.Select(StringValue)]));
                 }
                 // The total is the sum of all file lengths. Checked addition makes oversized
                 // torrents throw instead of wrapping.

@@ -10,7 +10,7 @@ namespace SimpleDownloader {
         static bool validateUri(string uriName) {
             Uri uriResult; // URI results are used here to validate the URI
             return Uri.TryCreate(uriName, UriKind.Absolute, out uriResult)
-            && uriResult.Scheme == Uri.UriSchemeHttp;
+            && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
         }
 
         static bool validateFileExtension(string filename) {
