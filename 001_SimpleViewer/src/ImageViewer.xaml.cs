@@ -82,12 +82,12 @@ namespace SimpleViewer
                 InitializeComponent();
             } catch (Exception e)
             {
-                MessageBox.Show(e.InnerException.Message, "Error");
+                MessageBox.Show((e.InnerException ?? e).Message, "Error");
             }
 
-            // With no argument this sets FilePath to My Pictures, or to the executable's folder if
-            // that does not exist.
-            FixDirectory();
+            // Keeps the folder that Window_Initialized loaded; if that is missing, FilePath falls
+            // back to My Pictures, or to the executable's folder if that does not exist.
+            FixDirectory(Properties.Settings.Default.FilePath);
         }
 
         public void FixDirectory(string Dir = null)
@@ -458,7 +458,7 @@ namespace SimpleViewer
             // Toggle Slideshow
             SlideshowActive = !SlideshowActive;
             // Turning it on advances at once, and that load arms the timer or the GIF hook;
-            // turning it off stops the timer.
+            // turning it off stops the timer and unhooks the GIF hook.
             if (SlideshowActive)
             {
                 NextImage(); // Starts the slideshow, too
@@ -466,6 +466,7 @@ namespace SimpleViewer
             else
             {
                 SlideshowClock.Stop();
+                if (_controller != null) _controller.CurrentFrameChanged -= ctrl_CurrentFrameChanged;
             }
             DisplayMessage("Slideshow " + (SlideshowActive?"ON":"OFF"));
         }
@@ -578,15 +579,16 @@ namespace SimpleViewer
         }
         private void MessageTimer_Elapsed(Object sender, ElapsedEventArgs e)
         {
-            MessageTimer.Stop();
+            ((System.Timers.Timer)sender).Stop();
 
             // we can't access the invoker thread, so this magic is required to present a message and hide it after the time elapses
             this.Dispatcher.Invoke(new Action(() =>
             {
-                this.MessagePanel.Visibility = Visibility.Hidden;
+                // A newer message has its own timer; only the current timer hides the panel.
+                if (sender == MessageTimer) this.MessagePanel.Visibility = Visibility.Hidden;
             }));
             // Unhooked because the next DisplayMessage creates a fresh timer with its own handler.
-            MessageTimer.Elapsed -= MessageTimer_Elapsed;
+            ((System.Timers.Timer)sender).Elapsed -= MessageTimer_Elapsed;
         }
     }
 
