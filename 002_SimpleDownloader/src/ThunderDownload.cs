@@ -1,13 +1,11 @@
 using System.Diagnostics;
-using System.IO;
 using System.Text;
 using System.Text.Json;
-using BencodeNET;
 using BencodeNET.Exceptions;
 
 namespace SimpleDownloader;
 
-/// <summary>API stays small; Thunder SDK symbol layout stays in ThunderNativeSdk.</summary>
+/// <summary>Runs one download in the worker process; the engine's exports and layouts are in ThunderNativeSdk.</summary>
 static class ThunderDownload {
     sealed class TargetFileLocks : IDisposable {
         private readonly List<Mutex> locks = [];
@@ -166,32 +164,32 @@ static class ThunderDownload {
                     Environment.Exit(2);
                 });
             }
-            var directory = System.IO.Path.GetFullPath(request.Directory);
+            var directory = Path.GetFullPath(request.Directory);
             // Parse before creating the directory so an invalid request cannot create stray folders.
             var source = DownloadSource.Parse(request.Source, request.FileName);
             Directory.CreateDirectory(directory);
-            var dataRoot = System.IO.Path.Combine(Environment.GetFolderPath(
+            var dataRoot = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.LocalApplicationData), "SimpleDownloader", "ThunderBt");
             if (request.EngineId.Length > 0) {
                 // The engine id must be exactly 12 hex characters. A valid id gives the job its
                 // own engine data folder, and any other value could escape dataRoot.
                 if (request.EngineId.Length != 12 || !request.EngineId.All(Uri.IsHexDigit))
                     throw new ArgumentException("任务标识无效。");
-                dataRoot = System.IO.Path.Combine(dataRoot, request.EngineId);
+                dataRoot = Path.Combine(dataRoot, request.EngineId);
             }
             var torrentPath = source.Value;
             string? infoHash = null;
             if (source.IsMagnet) {
                 infoHash = TorrentManifest.MagnetHash(source.Value);
-                var cacheDirectory = System.IO.Path.Combine(dataRoot, "Torrents");
+                var cacheDirectory = Path.Combine(dataRoot, "Torrents");
                 Directory.CreateDirectory(cacheDirectory);
                 // The metadata is cached by info hash, so a later run of the same magnet can skip
                 // resolving it.
-                torrentPath = System.IO.Path.Combine(cacheDirectory, infoHash + ".torrent");
+                torrentPath = Path.Combine(cacheDirectory, infoHash + ".torrent");
             }
             CheckCancellation();
             Emit(new ThunderProgress("初始化迅雷引擎", 0, 0, 0, 0, null, false, null, null, 0));
-            using var sdk = new ThunderNativeSdk(System.IO.Path.Combine(AppContext.BaseDirectory, "engine", "thunder"), dataRoot);
+            using var sdk = new ThunderNativeSdk(Path.Combine(AppContext.BaseDirectory, "engine", "thunder"), dataRoot);
             CheckCancellation();
             TorrentManifest? manifest = null;
             if (infoHash != null) {
@@ -232,14 +230,14 @@ static class ThunderDownload {
             var total = manifest?.TotalSize ?? 0UL;
             // For BT, every file in the manifest is locked. Otherwise only the single target is
             // locked. The locks stay held until the helper returns.
-            using var targetFiles = new ThunderDownload.TargetFileLocks(manifest?.Files ??
-                [System.IO.Path.Combine(directory, downloadName)]);
+            using var targetFiles = new TargetFileLocks(manifest?.Files ??
+                [Path.Combine(directory, downloadName)]);
             Emit(new ThunderProgress(source.IsBt ? "种子解析完成，正在连接节点" : "正在连接下载资源",
                     0, total, 0, 0, downloadName, false, null, null, 0));
             uint task;
             if (source.IsBt) task = sdk.CreateBtTask(torrentPath, directory);
             else {
-                var targetPath = System.IO.Path.Combine(directory, downloadName);
+                var targetPath = Path.Combine(directory, downloadName);
                 // Target paths longer than 240 characters are rejected before the engine sees
                 // them.
                 if (targetPath.Length > 240)
