@@ -2,10 +2,6 @@
  * Declares the contract for an external command tool: PrepareAsync readies it while reporting text
  * progress, and RunAsync runs it with arguments in a working directory.
  */
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 
 namespace SimpleDownloader;
 

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
 namespace SimpleDownloader;
 sealed record ProxyConnection(string Url, string Token, bool Verified = true);
 sealed record CloudflareAccount(string Id, string Name)

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using BencodeNET.Parsing;
 using BencodeNET.Objects;
-using System.IO;
 
 namespace SimpleDownloader;
 
