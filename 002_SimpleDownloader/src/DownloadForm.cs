@@ -34,7 +34,7 @@ internal sealed class DownloadForm : Form {
     };
     private readonly Label notice = UiTheme.Label("", 9, color: UiTheme.Error);
     private readonly Button pause = UiTheme.Button("暂停任务", false), resume = UiTheme.Button("继续下载", false),
-        @remove = UiTheme.Button("移除记录", false), openFolder = UiTheme.Button("打开目录", false),
+        remove = UiTheme.Button("移除记录", false), openFolder = UiTheme.Button("打开目录", false),
         pauseAll = UiTheme.Button("全部暂停", false), resumeAll = UiTheme.Button("全部继续", false), clear = UiTheme.Button("清理已完成", false);
     private readonly List<Button> navigation = [];
     private readonly System.Windows.Forms.Timer repaint = new() { Interval = 300 };

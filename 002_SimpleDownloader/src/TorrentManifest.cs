@@ -110,8 +110,8 @@ internal sealed record TorrentManifest(
         } else {
             total = Length(dictionary);
             writableTargets.Add(ValidateTarget(destination, [name]));
-            if (dictionary.TryGetValue(new BString("name.utf-8"), out var alternateDirectory))
-                writableTargets.Add(ValidateTarget(destination, [StringValue(alternateDirectory)]));
+            if (dictionary.TryGetValue(new BString("name.utf-8"), out var alternateFileName))
+                writableTargets.Add(ValidateTarget(destination, [StringValue(alternateFileName)]));
         }
         return new TorrentManifest(actualHash, name, total,
             writableTargets);
