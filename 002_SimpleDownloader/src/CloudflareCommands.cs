@@ -176,9 +176,7 @@ internal sealed class CloudflareCommands : ICloudflareCommands
         try
         {
             await child.WaitForExitAsync(cancellationToken);
-            var code = child.ExitCode;
-            var standard = await output;
-            return new CloudflareCommandResult(code, standard, await errors);
+            return new CloudflareCommandResult(child.ExitCode, await output, await errors);
         }
         catch (OperationCanceledException)
         {
